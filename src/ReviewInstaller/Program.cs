@@ -220,7 +220,10 @@ internal static class Program
         var extractDir = Path.Combine(tempRoot, payload.ShortVersion);
         // Each payload extracts into its own short-version folder under a fresh GUID temp root, so
         // runs never collide with each other.
-        ZipFile.ExtractToDirectory(payloadZip, extractDir, overwriteFiles: true);
+        using (var archive = ZipFile.OpenRead(payloadZip))
+        {
+            archive.ExtractToDirectory(extractDir, overwriteFiles: true);
+        }
 
         var payloadAddin = Path.Combine(extractDir, AddinFileName);
         var payloadFolder = Path.Combine(extractDir, FolderName);
