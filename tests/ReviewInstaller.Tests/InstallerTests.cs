@@ -78,8 +78,8 @@ public sealed class InstallerTests : IDisposable
     {
         // Under Mono the probed Windows path is a relative one, so it is made under the working folder.
         var workingFolder = Environment.CurrentDirectory;
-        Directory.CreateDirectory(Path.Combine(root, @"C:\Program Files\Autodesk", "Revit 2024"));
-        File.WriteAllText(Path.Combine(root, @"C:\Program Files\Autodesk", "Revit 2024", "Revit.exe"), "");
+        var revitFolder = Directory.CreateDirectory(Path.Combine(root, @"C:\Program Files\Autodesk", "Revit 2024"));
+        File.WriteAllText(Path.Combine(revitFolder.FullName, "Revit.exe"), "");
         var ticked = new List<string>();
         Environment.CurrentDirectory = root;
         try
