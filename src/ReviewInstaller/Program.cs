@@ -218,8 +218,14 @@ internal static class Program
         }
 
         var extractDir = Path.Combine(tempRoot, payload.ShortVersion);
-        // Each payload extracts into its own short-version folder under a fresh GUID temp root, so
-        // runs never collide with each other.
+        // Each payload extracts into its short-version folder under a fresh GUID temp root, so
+        // runs never collide with each other. An earlier payload for the same version is cleared
+        // first, so its files are not copied along with this one's.
+        if (Directory.Exists(extractDir))
+        {
+            Directory.Delete(extractDir, recursive: true);
+        }
+
         using (var archive = ZipFile.OpenRead(payloadZip))
         {
             archive.ExtractToDirectory(extractDir, overwriteFiles: true);

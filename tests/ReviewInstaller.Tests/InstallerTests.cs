@@ -43,6 +43,16 @@ public sealed class InstallerTests : IDisposable
     }
 
     [Fact]
+    public void TwoPackagesForOneVersionInstallOnlyTheLastOnesFiles()
+    {
+        var installer = Assembly.LoadFile(Path.Combine(AppContext.BaseDirectory, "two", "ReviewInstaller.exe"));
+
+        Assert.Equal(0, Run(form => { Tick(form, "2024"); Press(form, "Install"); }, installer));
+
+        Assert.Single(Directory.GetFiles(Path.Combine(addins, "2024", "ModelDwgReviewAddin")));
+    }
+
+    [Fact]
     public void CancelAndAnEmptySelectionWriteNothing()
     {
         Assert.Equal(0, Run(form => { Tick(form, "2024"); Press(form, "Cancel"); }));
@@ -95,7 +105,7 @@ public sealed class InstallerTests : IDisposable
     }
 
     // Calls Main, answers the version dialog with `answer` and presses OK on each message box.
-    private int Run(Action<Form> answer)
+    private int Run(Action<Form> answer, Assembly? installer = null)
     {
         dialogShown = false;
         using var timer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -115,7 +125,7 @@ public sealed class InstallerTests : IDisposable
             }
         };
         timer.Start();
-        return (int)Assembly.Load("ReviewInstaller").EntryPoint.Invoke(null, null);
+        return (int)(installer ?? Assembly.Load("ReviewInstaller")).EntryPoint.Invoke(null, null);
     }
 
     private static CheckedListBox List(Form form) => form.Controls.OfType<CheckedListBox>().Single();
