@@ -97,8 +97,7 @@ internal static class Program
 
     private static List<Payload> GetPayloads()
     {
-        var assembly = Assembly.GetExecutingAssembly();
-        return assembly.GetManifestResourceNames()
+        return Assembly.GetExecutingAssembly().GetManifestResourceNames()
             .Select(TryCreatePayload)
             .Where(payload => payload is not null)
             .Select(payload => payload!)
@@ -162,7 +161,7 @@ internal static class Program
 
         // The list shows each version once. A version is pre-ticked only if its Revit.exe is
         // found, but the user can still tick a version that is not installed.
-        foreach (var version in payloads.Select(item => item.RevitVersion).Distinct().Order().ToList())
+        foreach (var version in payloads.Select(item => item.RevitVersion).Distinct().Order())
         {
             list.Items.Add(version, IsRevitInstalled(version));
         }
